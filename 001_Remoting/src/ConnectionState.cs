@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+
+namespace Remoting
+{
+    public enum ConnectionState
+    {
+        Connected = 0,
+        GracefullyDisconnected,
+        ForcefullyDisconnected
+    }
+}

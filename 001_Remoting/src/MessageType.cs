@@ -1,0 +1,12 @@
+namespace Remoting
+{
+    public enum MessageType
+    {
+        InvokeFunction = 0,
+        EventSubscribe,
+        EventUnscubscribe,
+        InvokeEvent,
+        Response,
+        ServerNotification
+    }
+}

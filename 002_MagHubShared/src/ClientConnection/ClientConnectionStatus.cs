@@ -1,0 +1,10 @@
+namespace MagHubShared.ClientConnection
+{
+    public enum ClientConnectionStatus
+    {
+        PendingConnection,
+        Syncing,
+        Connected,
+        Closed
+    }
+}

@@ -1,0 +1,9 @@
+namespace MagHubShared.Data_Transfer_Objects
+{
+    public enum TraceStatusEnumDTO : byte
+    {
+        Running,
+        Paused,
+        AdminPause,
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.Messaging.Messages.HubMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public enum ClientType : Byte
+    {
+        Sentinel,
+        Magneto
+    }
+
+    [Obfuscation(ApplyToMembers = true)]
+    public enum SessionDeleteReason : Byte
+    {
+        Regular,
+        AccountManager,
+        ClientDeleted,
+        Admin
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.Messaging.Messages.MagnetoMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public interface IMagnetoMessageForSentinel
+    {
+        Int64 SentinelID { get; set; }
+    }
+
+    [Obfuscation(ApplyToMembers = true)]
+    public interface IMagnetoMessageForSession
+    {
+        Int64 SessionID { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using Newtonsoft.Json;
+using System;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.Messaging.Messages.MagnetoMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public enum MagnetoMessageType : Byte
+    {
+        CreateNewSession = 1,
+        Start,
+        Pause,
+        Close,
+        SetTraceInterval,
+        SetSettings,
+        SyncSessionRequest,
+        LndRequest,
+        LndStop,
+        SessionSyncAck,
+        RegisteredSessions,
+        SubmitSupportTicket,
+        FinalHopOnlyMessage
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.Messaging.Messages.SentinelMessages
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public enum SentinelMessageType : Byte
+    {
+        BatchUpdate = 7,
+        CreateNewSessionResult,
+        LndRequestAccepted,
+        LndData
+    }
+
+    [Obfuscation(ApplyToMembers = true)]
+    public enum SessionRefusedReason : byte
+    {
+        None,
+        SessionLimitReached,
+        NoCloudConnectAccount,
+        LicenseNotEntitled,
+        LicenseEntitlementError,
+        AgentOffline,
+        AgentError,
+        DNSResolution
+    }
+}

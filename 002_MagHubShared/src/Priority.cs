@@ -1,0 +1,7 @@
+namespace MagHubShared {
+    public enum Priority {
+        High,
+        Medium,
+        Low
+    }
+}

@@ -1,0 +1,16 @@
+using MessagePack;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.SessionSyncState
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public interface ISessionSyncState
+    {
+        long LastHostUpdateID { get; set; }
+        long LastRouteID { get; set; }
+        long LastSampleSetID { get; set; }
+        long LastCommentUpdateID { get; set; }
+        long LastExceptionBundleID { get; set; }
+    }
+}

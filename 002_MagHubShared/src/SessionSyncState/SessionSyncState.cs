@@ -1,0 +1,24 @@
+using MessagePack;
+using System.Reflection;
+using Obfuscation = System.Reflection.ObfuscationAttribute;
+
+namespace MagHubShared.SessionSyncState
+{
+    [Obfuscation(ApplyToMembers = true)]
+    public enum SessionDataType : byte
+    {
+        Route = 2,
+        SampleSet,
+        Host,
+        CommentUpdate,
+        ExceptionBundle,
+    }
+
+    [Obfuscation(ApplyToMembers = true)]
+    public enum TraceStatusEnum : byte
+    {
+        Running,
+        Paused,
+        AdminPause,
+    }
+}
