@@ -169,7 +169,7 @@ namespace Remoting
             }
             finally
             {
-                tcpListener.Stop();
+                tcpListener?.Stop();
             }
         }
 
@@ -281,6 +281,18 @@ namespace Remoting
                 }
             }
             catch (OperationCanceledException) { }
+        }
+        void SendServerOutboxItem(ServerOutBoxItem item)
+        {
+            try
+            {
+                TransportHelper.WriteFrame(item.Client.Steam, item.Directive, item.Bytes);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+                return; // The client is gone, its reader removes it
+            }
+            FireSocketEvent(SocketEventType.Sent, null, item.Bytes?.Length ?? 0, _outbox.Count);
         }
         void RemoveAllClients()
         {

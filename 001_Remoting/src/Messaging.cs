@@ -142,7 +142,7 @@ namespace Remoting
 			return msg;
 		}
 
-		public static Message CreateResponse(Message origMessage, object returnValue)
+		public static Message CreateResponse(Message origMessage, object returnValue = null)
 		{
 			var response = new Message();
 			response.Contract = origMessage.Contract;

@@ -14,8 +14,6 @@ namespace Remoting
     public delegate void ClientMessageReceivedHandler(ClientInfo info, Message message);
     public delegate byte[] SerializeFunc(object obj);
     public delegate object DeserializeFunc(Type type, byte[] bytes);
-    public delegate string FormatExceptionToJSON(Exception Ex);
-    public delegate Exception FormatJsonToException(string json);
     public delegate void EventCallbackHandler(string eventName, object[] args);
     public delegate void ClientChangedHandler(ClientInfo client);
     public delegate void ConnectionChangedHandler(IClientTransport transport, ConnectionState state);

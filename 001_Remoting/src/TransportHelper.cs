@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 
@@ -62,6 +64,19 @@ namespace Remoting
                 return -1;
             }
 
+        }
+
+        /// <summary>
+        /// Writes one frame: the directive byte, four bytes of length, then the bytes (none when null)
+        /// </summary>
+        public static void WriteFrame(Stream stream, TransportDirective directive, byte[] bytes)
+        {
+            var length = bytes?.Length ?? 0;
+            var frame = new byte[5 + length];
+            frame[0] = (byte)directive;
+            BitConverter.GetBytes(length).CopyTo(frame, 1);
+            bytes?.CopyTo(frame, 5);
+            stream.Write(frame, 0, frame.Length);
         }
     }
 }
