@@ -13,6 +13,11 @@ namespace Remoting
 		public int APIVersion { get; set; }
 		public int LowestAPIVersion { get; set; }
 
+		public byte[] Serialize()
+		{
+			return HandshakeJson.Serialize(this);
+		}
+
 		public static HandshakeRequest Deserialize(byte[] bytes)
 		{
 			return HandshakeJson.Deserialize<HandshakeRequest>(bytes);
@@ -30,6 +35,11 @@ namespace Remoting
 		public byte[] Serialize()
 		{
 			return HandshakeJson.Serialize(this);
+		}
+
+		public static HandshakeResponse Deserialize(byte[] bytes)
+		{
+			return HandshakeJson.Deserialize<HandshakeResponse>(bytes);
 		}
 	}
 

@@ -120,9 +120,9 @@ namespace Remoting
 				}
 				catch (Exception ex)
 				{
-					if (ex is AggregateException)
+					if (ex is AggregateException || ex is TargetInvocationException)
 					{
-						ex = (ex as AggregateException).InnerException;
+						ex = ex.InnerException;
 					}
 					returnValue = new RemoteError(ex);
 				}
