@@ -1,4 +1,7 @@
+using System;
 using System.Reflection;
+using MessagePack;
+using Newtonsoft.Json;
 
 namespace MagHubShared
 {
@@ -26,5 +29,42 @@ namespace MagHubShared
         public const string MACHINE_ID = "machine_id";
         public const string VERISON_STRING = "version_string";
         public const string REQUEST_TIME = "request_time";
+    }
+
+    /// <summary>
+    /// What the hub writes as its close description when it rejects a client
+    /// </summary>
+    public class ClientRejectionMessage
+    {
+        [JsonProperty(Required = Required.Always)]
+        public StreamConnectionResult Reason { get; set; }
+        public string Message { get; set; }
+
+        /// <summary>
+        /// Returns null for text that is not such JSON
+        /// </summary>
+        public static ClientRejectionMessage TryDeserializeJson(string json)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<ClientRejectionMessage>(json);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The hub's first message to a Sentinel
+    /// </summary>
+    [MessagePackObject]
+    public class SentinelConnectionHandshakeResponse
+    {
+        [Key(0)]
+        public StreamConnectionResult ConnectionResult { get; set; }
+        [Key(1)]
+        public long SentinelID { get; set; }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using Remoting;
 using Xunit;
@@ -77,15 +75,11 @@ namespace BackEnd.Tests
         static readonly APIInfo Api = new APIInfo { APIVersion = 1, LowestAPIVersion = 1 };
         readonly BasicTcpServer _server = new BasicTcpServer(Api, "1.0");
         readonly TestService _service;
-        readonly int _port;
+        readonly int _port = Loopback.FreePort();
 
         public RemotingEndToEndTests()
         {
             _service = new TestService(_server);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             _server.Start(_port);
         }
 
@@ -112,13 +106,6 @@ namespace BackEnd.Tests
         {
             var client = await Connect(Api);
             return new TestProxy(client.GetSingletonServiceIDByName(nameof(ITestService)), client);
-        }
-
-        static void Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
         }
 
         [Fact]
@@ -158,20 +145,20 @@ namespace BackEnd.Tests
             Action<string> handler = received.Add;
 
             proxy.Said += handler;
-            Eventually(() => _service.SubscriberIDs().Contains(client.ClientID));
+            Loopback.Eventually(() => _service.SubscriberIDs().Contains(client.ClientID));
             _service.Say("one");
             Assert.True(received.TryTake(out var text, 5000));
             Assert.Equal("one", text);
 
             proxy.Said -= handler;
-            Eventually(() => _service.SubscriberIDs().Length == 0);
+            Loopback.Eventually(() => _service.SubscriberIDs().Length == 0);
             _service.Say("two");
             Assert.False(received.TryTake(out text, 300));
 
             proxy.Said += handler;
-            Eventually(() => _service.SubscriberIDs().Contains(client.ClientID));
+            Loopback.Eventually(() => _service.SubscriberIDs().Contains(client.ClientID));
             client.Disconnect();
-            Eventually(() => _service.SubscriberIDs().Length == 0);
+            Loopback.Eventually(() => _service.SubscriberIDs().Length == 0);
         }
 
         [Fact]
@@ -179,7 +166,7 @@ namespace BackEnd.Tests
         {
             var proxy = await ConnectProxy();
             _server.Shutdown();
-            Eventually(() => proxy.IsDisposed && !proxy.Transport.IsConnected);
+            Loopback.Eventually(() => proxy.IsDisposed && !proxy.Transport.IsConnected);
         }
 
         [Fact]

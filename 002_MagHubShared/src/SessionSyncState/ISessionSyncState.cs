@@ -1,6 +1,5 @@
 using MessagePack;
 using System.Reflection;
-using Obfuscation = System.Reflection.ObfuscationAttribute;
 
 namespace MagHubShared.SessionSyncState
 {

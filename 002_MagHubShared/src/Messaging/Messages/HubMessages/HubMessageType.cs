@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using Obfuscation = System.Reflection.ObfuscationAttribute;
 
 namespace MagHubShared.Messaging.Messages.HubMessages
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Reflection;
-using Obfuscation = System.Reflection.ObfuscationAttribute;
 
 namespace MagHubShared.Messaging.Messages.MagnetoMessages
 {

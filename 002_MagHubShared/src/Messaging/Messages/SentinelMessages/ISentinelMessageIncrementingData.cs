@@ -1,5 +1,4 @@
 using System.Reflection;
-using Obfuscation = System.Reflection.ObfuscationAttribute;
 
 namespace MagHubShared.Messaging.Messages.SentinelMessages
 {
