@@ -104,7 +104,7 @@ namespace Remoting
         }
         public void StopListeningForClients()
         {
-            _cancelToken.Cancel();
+            tcpListener?.Stop();
         }
         public IReadOnlyDictionary<string, string> GetServiceSingletons()
         {
@@ -125,7 +125,7 @@ namespace Remoting
                     }
                     catch (Exception e)
                     {
-                        ContextExceptionEvent.Invoke(this, e);
+                        ContextExceptionEvent?.Invoke(this, e);
                     }
                 }
             }
@@ -183,7 +183,7 @@ namespace Remoting
 			};
 		    if (!_clients.TryAdd(clientInfo.ID, clientInfo))
 		    {
-		        ContextExceptionEvent.Invoke(this, new Exception("Could not add new client to server client dictionary"));
+		        ContextExceptionEvent?.Invoke(this, new Exception("Could not add new client to server client dictionary"));
 		        return;
 		    }
 
@@ -197,6 +197,8 @@ namespace Remoting
                         break;
 				    var directive = (TransportDirective) headerBytes[0];
 				    var messageSize = BitConverter.ToInt32(headerBytes, 1);
+				    if (messageSize < 0 || messageSize > TransportHelper.MaxFrameLength)
+				        break;
 				    var bytes = new byte[messageSize];
 				    ret = await TransportHelper.ReadBytesAsync(clientStream, bytes, messageSize).ConfigureAwait(false);
                     if (ret == -1) //Connection closed by the client (_tcpClient casued exception)
@@ -221,7 +223,7 @@ namespace Remoting
 				        RemotableService service;
 				        if (_services.TryGetValue(message.Contract, out service))
 				        {
-				            if (message.Error != null)
+				            if (message.Error != null && message.Type != MessageType.Response)
 				            {
 				                var response = Message.CreateResponse(message, message.Error);
 				                SendMessageAsync(clientInfo.ID, response);
@@ -257,7 +259,7 @@ namespace Remoting
 				catch (Exception e)
 				{
 				    if (!_cancelToken.IsCancellationRequested)
-				        ContextExceptionEvent.Invoke(this, e);
+				        ContextExceptionEvent?.Invoke(this, e);
 				    break;
 				}
             }

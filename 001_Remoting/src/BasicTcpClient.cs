@@ -72,7 +72,10 @@ namespace Remoting
             {
                 while (TransportHelper.ReadBytes(_stream, headerBytes, headerBytes.Length) != -1)
                 {
-                    var bytes = new byte[BitConverter.ToInt32(headerBytes, 1)];
+                    var length = BitConverter.ToInt32(headerBytes, 1);
+                    if (length < 0 || length > TransportHelper.MaxFrameLength)
+                        break;
+                    var bytes = new byte[length];
                     if (TransportHelper.ReadBytes(_stream, bytes, bytes.Length) == -1)
                         break;
                     try

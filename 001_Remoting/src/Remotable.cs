@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -50,7 +51,9 @@ namespace Remoting
 				{
 					object returnValue = null;
 					// Response message
-					MethodInfo method = GetType().GetMethod(message.FunctionName);
+					// Only the functions of the remotable's own interfaces, its contract
+					MethodInfo method = GetType().GetInterfaces().Except(typeof(Remotable).GetInterfaces())
+						.Select(i => i.GetMethod(message.FunctionName)).FirstOrDefault(m => m != null);
 					if (method != null)
 					{
 						returnValue = method.Invoke(this, message.Args);
@@ -73,6 +76,11 @@ namespace Remoting
 				if (ContextExceptionEvent != null)
 				{
 					ContextExceptionEvent(this, ex);
+				}
+				if (message.Type == MessageType.InvokeFunction)
+				{
+					// Answer the caller, who would else wait for ever
+					_transport.SendMessageAsync(Message.CreateResponse(message, new RemoteError(ex is TargetInvocationException ? ex.InnerException : ex)));
 				}
 			}
 		}
@@ -265,6 +273,7 @@ namespace Remoting
 		{
 			if (!CheckUsable(false))
 			{
+				_eventHandlers.Remove(eventName, callback); // Else subscribed again on reconnect
 				return;
 			}
 			if (_eventHandlers.ContainsKey(eventName))

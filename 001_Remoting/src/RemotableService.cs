@@ -91,7 +91,9 @@ namespace Remoting
 				var classType = GetType();
 				try
 				{
-					MethodInfo method = classType.GetTypeInfo().GetMethod(message.FunctionName);
+					// Only the functions of the service's own interfaces, its contract
+					MethodInfo method = classType.GetTypeInfo().GetInterfaces().Except(typeof(RemotableService).GetTypeInfo().GetInterfaces())
+						.Select(i => i.GetTypeInfo().GetMethod(message.FunctionName)).FirstOrDefault(m => m != null);
 					if (method != null)
 					{
 						_lastInvoker = client;
@@ -139,7 +141,10 @@ namespace Remoting
 				WaitableMessageBase taskItem = null;
 				if (_waitableMessages?.TryRemove(message.MessageID, out taskItem) ?? false)
 				{
-					taskItem.SetResult(message.GetSingleResult());
+					if (message.Error != null)
+						taskItem.SetException(message.Error.GetException());
+					else
+						taskItem.SetResult(message.GetSingleResult());
 				}
 			}
 			else if (message.Type == MessageType.EventSubscribe)

@@ -130,7 +130,7 @@ namespace Remoting
 			var interfaces = objType.GetTypeInfo().GetInterfaces().Where(t => t.GetTypeInfo().IsDefined(typeof(Contract), false));
 			foreach (var iface in interfaces)
 			{
-				_constructToInterfaceMap.Add(objType, iface);
+				_constructToInterfaceMap[objType] = iface;
 				return iface;
 			}
 			return null;

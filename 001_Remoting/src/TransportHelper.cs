@@ -8,6 +8,11 @@ namespace Remoting
 {
     public static class TransportHelper
     {
+        /// <summary>
+        /// The longest frame read: a longer length in a header is taken as a broken or hostile stream
+        /// </summary>
+        public const int MaxFrameLength = 16 * 1024 * 1024;
+
         [DebuggerStepThrough]
         public static async Task<int> ReadBytesAsync(NetworkStream stream, byte[] buffer, int count)
         {

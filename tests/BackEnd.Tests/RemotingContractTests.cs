@@ -63,6 +63,9 @@ namespace BackEnd.Tests
             Assert.Equal(293.15, Assert.IsType<TemperatureSurrogate>(serializer.Deserialize(typeName, bytes)).Kelvin, 6);
 
             Assert.Throws<TypeDeserializationException>(() => serializer.Deserialize("Unknown", bytes));
+
+            Assert.Equal(typeof(IChild), serializer.TryGetContractType(typeof(ChildProxy)));
+            Assert.Equal(typeof(IChild), serializer.TryGetContractType(typeof(ChildProxy)));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -30,6 +31,17 @@ namespace BackEnd.Tests
     public interface ITestService
     {
         event Action<string> Said;
+        int Add(int a, int b);
+        Task<string> EchoAsync(string text);
+        Task Touch();
+        string Fail(string message);
+        IChild GetChild();
+        Task<object> Unsendable();
+    }
+
+    public interface IAnswerer
+    {
+        string Answer(string question);
     }
 
     public class TestService : RemotableService, ITestService
@@ -49,13 +61,14 @@ namespace BackEnd.Tests
         public Task Touch() { Touched = true; return Task.CompletedTask; }
         public string Fail(string message) => throw new ArgumentException(message);
         public IChild GetChild() => _child;
-        public Task<string> AskClient(int clientID, string question) => DoRemoteFunctionAsync<string>(clientID, "Answer", question).Task;
+        public Task<object> Unsendable() => Task.FromResult(new object());
+        public Task<string> AskClient(int clientID, string functionName, params object[] args) => DoRemoteFunctionAsync<string>(clientID, functionName, args).Task;
         public int[] SubscriberIDs() => ((ConcurrentDictionary<string, ClientSubscriptions>)typeof(RemotableService)
             .GetField("_eventSubscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this))
             .GetOrAdd(nameof(Said), name => new ClientSubscriptions(name)).GetInvokeList(null).Select(s => s.ClientID).ToArray();
     }
 
-    public class TestProxy : Remotable, ITestService
+    public class TestProxy : Remotable, ITestService, IAnswerer
     {
         public TestProxy(string contractID, IClientTransport transport) : base(contractID, transport) { }
         public event Action<string> Said { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
@@ -63,10 +76,11 @@ namespace BackEnd.Tests
         public Task<string> EchoAsync(string text) => DoRemoteFunctionAsync<string>(nameof(EchoAsync), text);
         public Task Touch() => DoRemoteFunctionAsync(nameof(Touch));
         public string Fail(string message) => DoRemoteFunction<string>(nameof(Fail), message);
-        public string Missing() => DoRemoteFunction<string>(nameof(Missing));
+        public string Call(string functionName) => DoRemoteFunction<string>(functionName);
         public IChild GetChild() => DoRemoteFunction<IChild>(nameof(GetChild));
+        public Task<object> Unsendable() => DoRemoteFunctionAsync<object>(nameof(Unsendable));
         // Called by the server
-        public string Answer(string question) => "answer to " + question;
+        public string Answer(string question) => question.Length > 0 ? "answer to " + question : throw new ArgumentException("no question");
     }
 
     // One class, so the tests that set the static exception formatters never run beside the others
@@ -122,7 +136,9 @@ namespace BackEnd.Tests
         public async Task ErrorsComeBackAsExceptions()
         {
             var proxy = await ConnectProxy();
-            Assert.Equal("Method [Missing]: could not be found.", Assert.Throws<RemoteException>(() => proxy.Missing()).Message);
+            Assert.Equal("Method [Missing]: could not be found.", Assert.Throws<RemoteException>(() => proxy.Call("Missing")).Message);
+            Assert.Equal("Method [Dispose]: could not be found.", Assert.Throws<RemoteException>(() => proxy.Call("Dispose")).Message);
+            Assert.False(_service.IsDisposed);
             Assert.Equal("bad input", Assert.Throws<RemoteException>(() => proxy.Fail("bad input")).Message);
             var orphan = new TestProxy("INothing-1", proxy.Transport);
             Assert.Equal("Attempted to \"InvokeFunction: Add\" on a missing contract INothing-1",
@@ -159,6 +175,34 @@ namespace BackEnd.Tests
             Loopback.Eventually(() => _service.SubscriberIDs().Contains(client.ClientID));
             client.Disconnect();
             Loopback.Eventually(() => _service.SubscriberIDs().Length == 0);
+
+            proxy.Said -= handler; // While disconnected: not subscribed again on reconnect
+            await client.Connect("127.0.0.1", _port);
+            await Task.Delay(300);
+            _service.Say("three");
+            Assert.False(received.TryTake(out text, 300));
+        }
+
+        [Fact]
+        public async Task AHandlerThatThrowsLeavesTheDispatchersRunning()
+        {
+            var proxy = await ConnectProxy();
+            for (int i = 0; i < 4; i++)
+                _ = proxy.Unsendable(); // The answer can't be serialized, the server has no exception handler
+            Assert.Equal(5, await Task.Run(() => proxy.Add(2, 3)).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public async Task StopListeningRefusesNewClientsAndServesConnectedOnes()
+        {
+            var proxy = await ConnectProxy();
+            var disconnected = new TaskCompletionSource<bool>();
+            _server.ClientDisconnectedEvent += client => disconnected.TrySetResult(true);
+            _server.StopListeningForClients();
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, _port));
+            Assert.Equal(5, proxy.Add(2, 3));
+            ((BasicTcpClient)proxy.Transport).Disconnect();
+            Assert.True(await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -173,7 +217,12 @@ namespace BackEnd.Tests
         public async Task ServerCallsTheClientsRemotable()
         {
             var proxy = await ConnectProxy();
-            Assert.Equal("answer to q", await _service.AskClient(((BasicTcpClient)proxy.Transport).ClientID, "q"));
+            var clientID = ((BasicTcpClient)proxy.Transport).ClientID;
+            Assert.Equal("answer to q", await _service.AskClient(clientID, "Answer", "q"));
+            var error = await Assert.ThrowsAsync<RemoteException>(() => _service.AskClient(clientID, "Answer", "").WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("no question", error.Message);
+            await Assert.ThrowsAsync<RemoteException>(() => _service.AskClient(clientID, "Dispose").WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.False(proxy.IsDisposed);
         }
 
         [Fact]
