@@ -49,7 +49,9 @@ namespace Remoting
             await _tcpClient.ConnectAsync(host, port).ConfigureAwait(false);
             _stream = _tcpClient.GetStream();
             _handshake = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            new Thread(ClientReader) { Name = "Remoting/TcpClient/Reader", IsBackground = true }.Start();
+            var tcpClient = _tcpClient;
+            var stream = _stream;
+            new Thread(() => ClientReader(tcpClient, stream)) { Name = "Remoting/TcpClient/Reader", IsBackground = true }.Start();
             SendHandshake();
             await _handshake.Task.ConfigureAwait(false);
         }
@@ -65,18 +67,18 @@ namespace Remoting
             Send(request.Serialize(), TransportDirective.Handshake);
         }
 
-        void ClientReader()
+        void ClientReader(TcpClient tcpClient, NetworkStream stream)
         {
             byte[] headerBytes = new byte[5];
             try
             {
-                while (TransportHelper.ReadBytes(_stream, headerBytes, headerBytes.Length) != -1)
+                while (TransportHelper.ReadBytes(stream, headerBytes, headerBytes.Length) != -1)
                 {
                     var length = BitConverter.ToInt32(headerBytes, 1);
                     if (length < 0 || length > TransportHelper.MaxFrameLength)
                         break;
                     var bytes = new byte[length];
-                    if (TransportHelper.ReadBytes(_stream, bytes, bytes.Length) == -1)
+                    if (TransportHelper.ReadBytes(stream, bytes, bytes.Length) == -1)
                         break;
                     try
                     {
@@ -92,6 +94,8 @@ namespace Remoting
                 }
             }
             catch (IOException) { } // Connection reset, or closed by Disconnect
+            if (tcpClient != _tcpClient)
+                return; // Connect has opened a new connection since
             _handshake.TrySetException(new IOException("Connection to " + GetAddress() + " closed"));
             if (Close())
                 ConnectionChangedEvent?.Invoke(this, ConnectionState.ForcefullyDisconnected);
@@ -118,8 +122,8 @@ namespace Remoting
             ClientID = response.ClientID;
             _serviceSingletons = response.ServiceSingletons ?? _serviceSingletons;
             Interlocked.Exchange(ref _connected, 1);
+            _handshake.TrySetResult(true); // Before the handlers, one that throws must not leave Connect waiting
             ConnectionChangedEvent?.Invoke(this, ConnectionState.Connected);
-            _handshake.TrySetResult(true);
         }
 
         void ReceivedMessage(byte[] bytes)
@@ -186,8 +190,10 @@ namespace Remoting
         /// </summary>
         bool Close()
         {
+            // The state first: the reader that the close wakes must not take it for a forced disconnect
+            var wasConnected = Interlocked.Exchange(ref _connected, 0) == 1;
             _tcpClient?.Close();
-            return Interlocked.Exchange(ref _connected, 0) == 1;
+            return wasConnected;
         }
 
         public void Dispose() => Disconnect();
