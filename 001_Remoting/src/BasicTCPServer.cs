@@ -34,7 +34,7 @@ namespace Remoting
                 EndPoint = value?.Client?.RemoteEndPoint;
             }
         }
-        public NetworkStream Steam { get; set; }
+        public NetworkStream Stream { get; set; }
     }
 
     public class BasicTcpServer : ServerTransport, IServerTransport
@@ -179,7 +179,7 @@ namespace Remoting
 			BasicClientInfo clientInfo = new BasicClientInfo
 			{
 			    TcpClient = tcpClient,
-			    Steam = clientStream
+			    Stream = clientStream
 			};
 		    if (!_clients.TryAdd(clientInfo.ID, clientInfo))
 		    {
@@ -288,7 +288,7 @@ namespace Remoting
         {
             try
             {
-                TransportHelper.WriteFrame(item.Client.Steam, item.Directive, item.Bytes);
+                TransportHelper.WriteFrame(item.Client.Stream, item.Directive, item.Bytes);
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
@@ -307,7 +307,7 @@ namespace Remoting
         {
             try
             {
-                client.Steam.Dispose();
+                client.Stream.Dispose();
             }catch {}
             BasicClientInfo s;
             if (_clients.TryRemove(client.ID, out s) && ClientDisconnectedEvent != null &&
