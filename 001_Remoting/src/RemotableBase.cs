@@ -76,7 +76,7 @@ namespace Remoting
 					throw new Exception("Add a delegate that supports " + parameters.Length + " parameters!");
 				}
 				// Create the lambda expression that handles the event and calls our helper with the correct number of arguments
-				var lambda = Expression.Lambda(eventInfo.EventHandlerType, Expression.Call(Expression.Constant(helper), sendNotificationMethod, parameters), parameters).Compile(); ;
+				var lambda = Expression.Lambda(eventInfo.EventHandlerType, Expression.Call(Expression.Constant(helper), sendNotificationMethod, parameters), parameters).Compile();
 
 				// Add the event handler to the event
 				eventInfo.AddEventHandler(this, lambda);
